@@ -18,3 +18,8 @@ public static class ColorAdapterSelector
         throw new InvalidOperationException("Unaudited R2API.Skins version/hash: version=" + version + " SHA256=" + sha256);
     }
 }
+
+/// <summary>
+/// The display base-skin fix that fits an audited R2API.Skins build.
+/// </summary>
+public enum ColorAdapter { Skins1411, Skins1414 }

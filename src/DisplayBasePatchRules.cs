@@ -1,6 +1,5 @@
 using System;
 using System.Linq;
-using MonoMod.Utils;
 using Mono.Cecil.Cil;
 
 namespace SkinCloneCompatibility;
