@@ -1,4 +1,5 @@
 using BepInEx;
+using Mono.Cecil;
 using MonoMod.Cil;
 using MonoMod.RuntimeDetour;
 using RoR2;
@@ -73,13 +74,12 @@ public sealed class Plugin : BaseUnityPlugin
         ILHook hook = null;
         try
         {
-            // A differing hash throws, and the catch below only logs, leaving the menu converter
-            // unpatched.
-            const string expected = "9A67B1D407604A5AA3D710DEA3DF248152B62E7D5CA029F80127F96937F47C08";
+            // A version/hash pair other than the audited 1.4.11 and 1.4.14 builds throws, and the
+            // catch below only logs, leaving the menu converter unpatched.
             string hash;
             using (var sha = SHA256.Create())
             using (var stream = File.OpenRead(assembly.Location)) hash = BitConverter.ToString(sha.ComputeHash(stream)).Replace("-", "");
-            if (hash != expected) throw new InvalidOperationException("R2API.Skins build is not the audited 1.4.11 DLL; SHA256=" + hash);
+            var adapter = ColorAdapterSelector.Select(assembly.GetName().Name, assembly.GetName().Version, hash);
             var type = assembly.GetType("R2API.Skins", true);
             var method = type.GetMethod("OnMainMenuInitialized", BindingFlags.Static | BindingFlags.NonPublic | BindingFlags.Public)
                 ?? throw new MissingMethodException("R2API.Skins.OnMainMenuInitialized");
@@ -87,12 +87,13 @@ public sealed class Plugin : BaseUnityPlugin
             // and the hook is disposed.
             hook = new ILHook(method, il =>
             {
-                var helper = il.Method.Module.ImportReference(
-                    typeof(Plugin).GetMethod("StoreDisplayBase", BindingFlags.Public | BindingFlags.Static));
-                DisplayBasePatchRules.Rewrite(il.Method, helper);
+                MethodReference Helper(string name) => il.Method.Module.ImportReference(
+                    typeof(Plugin).GetMethod(name, BindingFlags.Public | BindingFlags.Static));
+                if (adapter == ColorAdapter.Skins1411) DisplayBasePatchRules.Rewrite(il.Method, Helper("StoreDisplayBase"));
+                else DisplayBasePatchRules1414.Rewrite(il.Method, Helper("CaptureDisplayBase"), Helper("FinalizeDisplayBase"));
             });
             hooks.Add(hook);
-            Logger.LogInfo("PATCH R2API.Skins::OnMainMenuInitialized preserve original base-skin mapping (1 store)");
+            Logger.LogInfo("PATCH R2API.Skins::OnMainMenuInitialized preserve original base-skin mapping (1 store, " + adapter + ")");
         }
         catch (Exception error) { hook?.Dispose(); Logger.LogError("SKIP display base-skin fix: " + error); }
     }
@@ -140,6 +141,54 @@ public sealed class Plugin : BaseUnityPlugin
                 fallback ? fallback.nameToken : null))
                 self.Logger.LogWarning("BASE MAP SKIP skin=" + skinSelection.name
                     + " intended=" + intended.name + "; keeping converter fallback");
+    }
+
+    /// <summary>
+    /// The 1.4.14 converter's mapping for each ordered array, made at its first capture and
+    /// forgotten when finalized.
+    /// </summary>
+    private static readonly Dictionary<SkinDef[], DeferredBaseMapping<SkinDef>> mappings = new();
+
+    /// <summary>
+    /// Replaces the 1.4.14 converter's stelem.ref; when the capture throws, the slot gets the
+    /// fallback, the value the converter would have stored.
+    /// </summary>
+    public static void CaptureDisplayBase(SkinDef[] bases, int slot, SkinDef fallback,
+        ModelSkinController body, SkinDef[] ordered, int sourceIndex, SkinDef clone)
+    {
+        try
+        {
+            if (!mappings.TryGetValue(ordered, out var mapping))
+                mappings.Add(ordered, mapping = new DeferredBaseMapping<SkinDef>(body.skins, ordered, skin => skin,
+                    (intended, candidate) => BaseSkinRule.Matches(intended.name, intended.nameToken, candidate.name, candidate.nameToken),
+                    skin => skin.baseSkins, (skin, skinBases) => skin.baseSkins = skinBases));
+            mapping.Capture(sourceIndex, clone, bases, slot, fallback);
+        }
+        catch (Exception error)
+        {
+            bases[slot] = fallback;
+            instance?.Logger.LogWarning("BASE CAPTURE SKIP skin=" + (clone ? clone.name : "<null>") + ": " + error.Message
+                + "; keeping converter fallback");
+        }
+    }
+
+    /// <summary>
+    /// Called just before display.skins = ordered: maps each captured clone's base, once all clones
+    /// of that body exist.
+    /// </summary>
+    public static void FinalizeDisplayBase(ModelSkinController body, SkinDef[] ordered)
+    {
+        if (!mappings.Remove(ordered, out var mapping)) return;
+        var self = instance;
+        foreach (var outcome in mapping.Complete())
+        {
+            if (self != null && outcome.Applied)
+                self.Logger.LogInfo("BASE INHERIT skin=" + outcome.Source.name + " intended=" + outcome.Intended.name
+                    + " fallback=" + (outcome.Fallback ? outcome.Fallback.name : "<null>") + " mapped=" + outcome.Mapped.name);
+            else if (self != null && outcome.Intended)
+                self.Logger.LogWarning("BASE MAP SKIP skin=" + outcome.Source.name + " intended=" + outcome.Intended.name
+                    + " reason=" + outcome.Reason + "; keeping converter fallback");
+        }
     }
 
     private void Install(Assembly assembly, Target target)

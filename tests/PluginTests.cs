@@ -86,6 +86,20 @@ public class PluginTests
     }
 
     [Fact]
+    public void UnauditedR2ApiSkinsGetsNoDisplayFix()
+    {
+        var plugin = new Plugin();
+        Capture(() => Send(plugin, "Awake"));
+        Load("R2API.Skins");
+        var log = Capture(() => Send(plugin, "Update"));
+        Send(plugin, "OnDestroy");
+
+        Assert.Contains("SKIP display base-skin fix: System.InvalidOperationException: Unaudited R2API.Skins version/hash: version=1.4.14.0 SHA256="
+            + Sha256("R2API.Skins"), log);
+        Assert.DoesNotContain("PATCH", log);
+    }
+
+    [Fact]
     public void AfterOnDestroyNothingIsTakenUp()
     {
         var registered = Skin("Bandit");
