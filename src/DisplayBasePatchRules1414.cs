@@ -2,7 +2,6 @@ using System;
 using System.Linq;
 using Mono.Cecil;
 using Mono.Cecil.Cil;
-using OpCode = Mono.Cecil.Cil.OpCode;
 using MonoMod.Cil;
 namespace SkinCloneCompatibility{public static class DisplayBasePatchRules1414{public sealed class Plan{public Instruction Store,PublishStart;public VariableDefinition Body,Display,Ordered,SourceIndex,Clone,Fallback;}const string Skin="RoR2.SkinDef",Controller="RoR2.ModelSkinController";
  /// <summary>

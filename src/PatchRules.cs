@@ -2,7 +2,6 @@ using System;
 using System.Linq;
 using Mono.Cecil;
 using Mono.Cecil.Cil;
-using OpCode = Mono.Cecil.Cil.OpCode;
 
 namespace SkinCloneCompatibility
 {

@@ -1,6 +1,5 @@
 using BepInEx;
 using Mono.Cecil;
-using MonoMod.Cil;
 using MonoMod.RuntimeDetour;
 using RoR2;
 using System;
@@ -10,7 +9,6 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Security.Cryptography;
-using UnityEngine;
 
 namespace SkinCloneCompatibility;
 
