@@ -62,9 +62,9 @@ public sealed class DeferredBaseMapping<T> where T : class
         var slots = declarations[sourceIndex];
         // A slot past the declared array, or an invalid declared base, means the fallback stays
         // permanently.
-        bool has = slots != null && slot < slots.Length && valid(slots[slot]);
-        var entry = new Entry { Source = body[sourceIndex], Clone = clone, Intended = has ? slots[slot] : null,
-            HasDeclaredBase = has, Fallback = fallback, Slot = slot };
+        bool hasDeclaredBase = slots != null && slot < slots.Length && valid(slots[slot]);
+        var entry = new Entry { Source = body[sourceIndex], Clone = clone, Intended = hasDeclaredBase ? slots[slot] : null,
+            HasDeclaredBase = hasDeclaredBase, Fallback = fallback, Slot = slot };
         // Until Complete, the slot holds the fallback in a copy; the incoming array itself is
         // never written.
         var temp = (T[])incoming.Clone(); temp[slot] = fallback; setBases(clone, temp);

@@ -50,7 +50,7 @@ namespace SkinCloneCompatibility{public static class DisplayBasePatchRules1414{p
   if(BranchesTo(method,store)||BranchesTo(method,target.Previous.Previous)||BranchesTo(method,target.Previous)||BranchesTo(method,target))throw new InvalidOperationException("Unexpected branch into capture/publication sequence");
   return new Plan{Store=store,PublishStart=target.Previous.Previous,Body=body,Display=display,Ordered=ordered,SourceIndex=index,Clone=clone,Fallback=fallback};}
  public static void Rewrite(MethodDefinition method,MethodReference capture,MethodReference finalize){var p=FindPlan(method);
-  if(!Works(capture,"RoR2.SkinDef[]","System.Int32",Skin,Controller,"RoR2.SkinDef[]","System.Int32",Skin)||!Works(finalize,Controller,"RoR2.SkinDef[]"))throw new InvalidOperationException("Unexpected color helper signature");
+  if(!HasSignature(capture,"RoR2.SkinDef[]","System.Int32",Skin,Controller,"RoR2.SkinDef[]","System.Int32",Skin)||!HasSignature(finalize,Controller,"RoR2.SkinDef[]"))throw new InvalidOperationException("Unexpected color helper signature");
   // With clone.baseSkins, 0 and fallback already on the stack, these four loads give the seven
   // capture arguments.
   var il=method.Body.GetILProcessor();foreach(var v in new[]{p.Body,p.Ordered,p.SourceIndex,p.Clone})il.InsertBefore(p.Store,Instruction.Create(OpCodes.Ldloc,v));
@@ -63,4 +63,4 @@ namespace SkinCloneCompatibility{public static class DisplayBasePatchRules1414{p
  /// <summary>
  /// The helper must be static and void, with parameter type names matching in order.
  /// </summary>
- internal static bool Works(MethodReference m,params string[] types)=>m!=null&&!m.HasThis&&m.ReturnType.FullName=="System.Void"&&m.Parameters.Select(p=>p.ParameterType.FullName).SequenceEqual(types);}}
+ internal static bool HasSignature(MethodReference m,params string[] types)=>m!=null&&!m.HasThis&&m.ReturnType.FullName=="System.Void"&&m.Parameters.Select(p=>p.ParameterType.FullName).SequenceEqual(types);}}

@@ -104,15 +104,15 @@ public sealed class Plugin : BaseUnityPlugin
         ModelSkinController body, ModelSkinController display, int sourceIndex)
     {
         var result = fallback;
-        SkinDef skinSelection = null;
+        SkinDef source = null;
         SkinDef intended = null;
         if (body && display && body.skins != null && display.skins != null
             && sourceIndex >= 0 && sourceIndex < body.skins.Length)
         {
-            skinSelection = body.skins[sourceIndex];
-            if (skinSelection && skinSelection.baseSkins != null && slot >= 0 && slot < skinSelection.baseSkins.Length)
+            source = body.skins[sourceIndex];
+            if (source && source.baseSkins != null && slot >= 0 && slot < source.baseSkins.Length)
             {
-                intended = skinSelection.baseSkins[slot];
+                intended = source.baseSkins[slot];
                 // The intended base is mapped by its position in the body's skin list to the
                 // display skin at the same position.
                 int intendedIndex = intended ? Array.IndexOf(body.skins, intended) : -1;
@@ -128,16 +128,16 @@ public sealed class Plugin : BaseUnityPlugin
         }
         bases[slot] = result;
         var self = instance;
-        // When result differs from fallback, both skinSelection and intended were set on the path
+        // When result differs from fallback, both source and intended were set on the path
         // that assigned it.
         if (self != null && result != fallback)
-            self.Logger.LogInfo("BASE INHERIT skin=" + skinSelection.name
+            self.Logger.LogInfo("BASE INHERIT skin=" + source.name
                 + " intended=" + intended.name + " fallback=" + (fallback ? fallback.name : "<null>")
                 + " mapped=" + result.name);
         else if (self != null && intended && intended != fallback)
             if (!BaseSkinRule.Matches(intended.name, intended.nameToken, fallback ? fallback.name : null,
                 fallback ? fallback.nameToken : null))
-                self.Logger.LogWarning("BASE MAP SKIP skin=" + skinSelection.name
+                self.Logger.LogWarning("BASE MAP SKIP skin=" + source.name
                     + " intended=" + intended.name + "; keeping converter fallback");
     }
 
