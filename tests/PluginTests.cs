@@ -7,7 +7,7 @@ using static SkinCloneCompatibility.Tests.Host;
 namespace SkinCloneCompatibility.Tests;
 
 /// <summary>
-/// The plug-in's jobs, driven as the host drives them.
+/// What the plug-in does, driven as the host drives it.
 /// </summary>
 public class PluginTests
 {

@@ -9,7 +9,7 @@ using static SkinCloneCompatibility.Tests.Host;
 namespace SkinCloneCompatibility.Tests;
 
 /// <summary>
-/// The rules the jobs rest on, called directly.
+/// The rules the plug-in rests on, called directly.
 /// </summary>
 public class RuleTests
 {
